@@ -416,6 +416,20 @@ namespace SyveLia {
     static Icon MakeIcon(int size) { using (Bitmap bmp = MakeLogo(size)) return Icon.FromHandle(bmp.GetHicon()); }
 
     /// <summary>
+    /// Mono's DrawToBitmap paints the control alone, without its children, so for the screenshot
+    /// mode each visible child is drawn on top of its parent, bottom of the z-order first.
+    /// </summary>
+    public new void DrawToBitmap(Bitmap bm, Rectangle r) { base.DrawToBitmap(bm, r); if (Type.GetType("Mono.Runtime") != null) Kids(this, bm, r.Location); }
+    static void Kids(Control c, Bitmap bm, Point at) {
+      for (int i = c.Controls.Count - 1; i >= 0; i--) {
+        Control k = c.Controls[i]; if (!k.Visible || k.Width <= 0 || k.Height <= 0) continue;
+        Point p = new Point(at.X + k.Left, at.Y + k.Top);
+        using (Bitmap b = new Bitmap(k.Width, k.Height)) { k.DrawToBitmap(b, new Rectangle(0, 0, k.Width, k.Height)); using (Graphics g = Graphics.FromImage(bm)) g.DrawImage(b, p); }
+        Kids(k, bm, p);
+      }
+    }
+
+    /// <summary>
     /// Fills the form with fixed sample data (state, traffic, plan, log) without a tunnel; it
     /// overwrites settings fields in memory but does not save them.
     /// </summary>
