@@ -126,7 +126,8 @@ namespace SyveLia {
       // so it does not flash on screen; both are restored for later Restore calls.
       if (StartHiddenArg) { Opacity = 0; ShowInTaskbar = false; }
       Shown += (a, e) => {
-        if (StartHiddenArg) { Hide(); Opacity = 1; ShowInTaskbar = true; }
+        // ShowInTaskbar is set before Hide: under Mono setting it maps a hidden window again.
+        if (StartHiddenArg) { ShowInTaskbar = true; Hide(); Opacity = 1; }
         // A hidden start (autostart) connects even without the auto-connect setting, but only when
         // a token exists.
         if (st.Auto || StartHiddenArg) { if (st.Token != "" && !tun.Running) ToggleConnect(); }

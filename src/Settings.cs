@@ -7,7 +7,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace SyveLia {
-  // Настройки: простой файл key=value в папке программы; каждое открытое поле — один ключ.
+  // Saved as a plain key=value file in Dir, one line per public field; a missing key keeps its
+  // default.
   class Settings {
     const string Brand = "LanriBex", DefaultServer = "tunnel.example:7000", ControlPort = "7000";
 
@@ -42,10 +43,10 @@ namespace SyveLia {
       File.WriteAllLines(IniFile, lines, new UTF8Encoding(false));
     }
 
-    // 1–65535, иначе 0 — автоматически.
+    // 0 stands for automatic: each public port goes to the same port number here.
     public int LocalPortNumber() { int n; return int.TryParse(LocalPort, out n) && n >= 1 && n <= 65535 ? n : 0; }
 
-    // Приводит введённый адрес сервера к виду host:port.
+    // Tidies the typed server into host:port.
     public static string FixServer(string s) {
       s = (s ?? "").Trim();
       int i = s.IndexOf("://");
@@ -56,7 +57,7 @@ namespace SyveLia {
     }
   }
 
-  // Автозапуск через ключ Run текущего пользователя.
+  // Autostart through the current user's Run key; Mono keeps that key in a store of its own.
   static class AutoRun {
     const string Key = @"Software\Microsoft\Windows\CurrentVersion\Run", Name = "LanriBex";
     public static bool Get() { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Key)) return k != null && k.GetValue(Name) != null; }

@@ -7,11 +7,11 @@ using System.Text;
 using System.Threading;
 
 namespace SyveLia {
-  // Клиент сервера-релея. Протокол строковый, UTF-8:
-  //   клиент → сервер: HELLO <token>
-  //   сервер → клиент: OK <host> <port>[,<port>…] <expiry-ms> <plan…>  или  ERR <message> и разрыв
-  //   сервер → клиент: CONN <id> <public port> на каждое публичное соединение;
-  //   клиент открывает к серверу новое соединение, шлёт DATA <id>, дальше байты идут как есть.
+  // Client of the relay server. The protocol is line-based UTF-8:
+  //   client: HELLO <token>
+  //   server: OK <host> <port>[,<port>...] <expiry-ms> <plan...>, or ERR <message> and a close
+  //   server: CONN <id> <public port> for each public connection; the client opens a new
+  //   connection, sends DATA <id>, and from there bytes pass unchanged both ways.
   class Tunnel {
     public Action<string> OnLog, OnState;
     public Action<string, int[], string, double> OnPorts;
@@ -21,7 +21,7 @@ namespace SyveLia {
     public bool Running { get { return running; } }
 
     volatile bool running;
-    // Номер сеанса: Stop и отказ сервера его меняют, и потоки прежнего сеанса замолкают.
+    // Stop and a refusal bump the session number, so threads of the old session report nothing.
     int gen;
     readonly object gate = new object();
     readonly List<TcpClient> open = new List<TcpClient>();
@@ -36,7 +36,7 @@ namespace SyveLia {
       lock (gate) { if (!running) return; End(); OnState?.Invoke("off"); }
     }
 
-    // Вызывается под gate: закрывает всё и будит ожидание повтора.
+    // Called under gate: closes everything and wakes the retry wait.
     void End() { running = false; gen++; foreach (TcpClient c in open) c.Close(); open.Clear(); Monitor.PulseAll(gate); }
 
     void Run(int g, string server, string token, int localPort) {
@@ -91,7 +91,7 @@ namespace SyveLia {
       }
     }
 
-    // Одно публичное соединение: новое соединение к серверу с DATA <id> и локальное — к lp.
+    // One public connection: a new server connection with DATA <id>, joined to local port lp.
     void Relay(int g, string host, int port, string id, int lp) {
       TcpClient up = null, loc = null;
       try {
@@ -109,7 +109,7 @@ namespace SyveLia {
       Pump(loc, up, false, done);
     }
 
-    // Копирует байты в одну сторону; конец потока передаётся дальше полузакрытием.
+    // Copies one direction; its end is passed on as a half-close, so a reply can still come back.
     void Pump(TcpClient from, TcpClient to, bool inbound, Action done) {
       byte[] buf = new byte[16384];
       try {
@@ -124,7 +124,7 @@ namespace SyveLia {
       done();
     }
 
-    // Соединение регистрируется до подключения, чтобы Stop мог прервать и его.
+    // Registered before connecting, so that Stop also aborts a connect in progress.
     TcpClient Open(int g, string host, int port) {
       TcpClient c = new TcpClient { NoDelay = true };
       lock (gate) { if (g != gen) throw new IOException("остановлено"); open.Add(c); }

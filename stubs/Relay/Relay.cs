@@ -1,7 +1,7 @@
-// Заглушка сервера-релея: настоящий сервер недоступен, это маленькая рабочая замена для
-// проверки клиента на одной машине. Один аккаунт (--token), публичные порты (--ports) открыты,
-// пока клиент подключён; байты передаются по-настоящему. Протокол — как в src/Tunnel.cs.
-//   mono Relay.exe --port 7000 --token T --ports 31983[,…] [--host 127.0.0.2] [--plan P] [--expires MS]
+// STAND-IN for the relay server, which can't be had: a small working replacement to run the
+// client against on one machine. One account (--token); the public ports (--ports) are open while
+// that client is connected, and bytes are relayed for real. The protocol is that of src/Tunnel.cs.
+//   mono Relay.exe --port 7000 --token T --ports 31983[,...] [--host 127.0.0.2] [--plan P] [--expires MS]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,9 +16,9 @@ namespace SyveLia.Stubs {
     int[] ports = new int[0];
     int next;
     readonly object gate = new object();
-    // Публичные соединения, ждущие DATA <id> от клиента.
+    // Public connections waiting for the client's DATA <id>.
     readonly Dictionary<string, TcpClient> pending = new Dictionary<string, TcpClient>();
-    // Текущий клиент и его публичные порты; новый клиент сменяет прежнего.
+    // The client now connected and its public ports; a new client replaces the old one.
     TcpClient client; List<TcpListener> listeners = new List<TcpListener>();
 
     static void Main(string[] args) { Run(args); }
@@ -61,13 +61,13 @@ namespace SyveLia.Stubs {
       }
       Console.WriteLine("relay: клиент подключён");
       foreach (TcpListener l in ls) new Thread(() => Accept(c, l)) { IsBackground = true }.Start();
-      // Клиент ничего больше не шлёт: ждём разрыва.
+      // The client sends nothing more: wait for the link to drop.
       try { while (c.GetStream().Read(new byte[256], 0, 256) > 0) { } } catch { }
       lock (gate) if (client == c) Drop();
       Console.WriteLine("relay: клиент отключился");
     }
 
-    // Под gate: закрывает прежнего клиента, его порты и ждущие соединения.
+    // Under gate: closes the old client, its ports and the waiting connections.
     void Drop() {
       if (client != null) client.Close();
       foreach (TcpListener l in listeners) l.Stop();
@@ -107,7 +107,7 @@ namespace SyveLia.Stubs {
       } catch { from.Close(); to.Close(); }
     }
 
-    // Побайтно, чтобы не забрать из потока данные после строки.
+    // Byte by byte, so that no data after the line is taken from the stream.
     static string ReadLine(Stream s) {
       MemoryStream m = new MemoryStream(); int b;
       while ((b = s.ReadByte()) >= 0 && b != '\n') m.WriteByte((byte)b);
