@@ -420,13 +420,16 @@ namespace SyveLia {
     /// Mono's DrawToBitmap paints the control alone, without its children, so for the screenshot
     /// mode each visible child is drawn on top of its parent, bottom of the z-order first.
     /// </summary>
-    public new void DrawToBitmap(Bitmap bm, Rectangle r) { base.DrawToBitmap(bm, r); if (Type.GetType("Mono.Runtime") != null) Kids(this, bm, r.Location); }
-    static void Kids(Control c, Bitmap bm, Point at) {
+    public new void DrawToBitmap(Bitmap bm, Rectangle r) {
+      base.DrawToBitmap(bm, r);
+      if (Type.GetType("Mono.Runtime") != null) using (Graphics g = Graphics.FromImage(bm)) Kids(this, g, r.Location);
+    }
+    static void Kids(Control c, Graphics g, Point at) {
       for (int i = c.Controls.Count - 1; i >= 0; i--) {
         Control k = c.Controls[i]; if (!k.Visible || k.Width <= 0 || k.Height <= 0) continue;
         Point p = new Point(at.X + k.Left, at.Y + k.Top);
-        using (Bitmap b = new Bitmap(k.Width, k.Height)) { k.DrawToBitmap(b, new Rectangle(0, 0, k.Width, k.Height)); using (Graphics g = Graphics.FromImage(bm)) g.DrawImage(b, p); }
-        Kids(k, bm, p);
+        using (Bitmap b = new Bitmap(k.Width, k.Height)) { k.DrawToBitmap(b, new Rectangle(0, 0, k.Width, k.Height)); g.DrawImage(b, p); }
+        Kids(k, g, p);
       }
     }
 

@@ -94,14 +94,11 @@ namespace SyveLia {
     // One public connection: a new server connection with DATA <id>, joined to local port lp.
     void Relay(int g, string host, int port, string id, int lp) {
       TcpClient up = null, loc = null;
-      try {
-        up = Open(g, host, port);
-        Send(up, "DATA " + id);
-        try { loc = Open(g, "127.0.0.1", lp); } catch {
-          lock (gate) if (g == gen) OnLog?.Invoke("На 127.0.0.1:" + lp + " ничего не запущено — соединение закрыто");
-          Close(up); return;
-        }
-      } catch { Close(up); return; }
+      try { up = Open(g, host, port); Send(up, "DATA " + id); } catch { Close(up); return; }
+      try { loc = Open(g, "127.0.0.1", lp); } catch {
+        lock (gate) if (g == gen) OnLog?.Invoke("На 127.0.0.1:" + lp + " ничего не запущено — соединение закрыто");
+        Close(up); return;
+      }
       Interlocked.Increment(ref Conns);
       int left = 2;
       Action done = () => { if (Interlocked.Decrement(ref left) == 0) { Close(up); Close(loc); Interlocked.Decrement(ref Conns); } };
