@@ -280,8 +280,9 @@ namespace SyveLia {
     void Sample() {
       long cin = Interlocked.Read(ref tun.BytesIn), cout = Interlocked.Read(ref tun.BytesOut);
       // Counters are cumulative since the session began; the difference over the 1-second tick
-      // gives bytes per second.
-      long di = cin - lastIn, dout = cout - lastOut; lastIn = cin; lastOut = cout;
+      // gives bytes per second. A new session starts them again from zero, so a counter below its
+      // last value counts from zero.
+      long di = cin < lastIn ? cin : cin - lastIn, dout = cout < lastOut ? cout : cout - lastOut; lastIn = cin; lastOut = cout;
       spark.Push(di, dout);
       lblDown.Text = "↓ " + Bytes(di) + "/с"; lblUp.Text = "↑ " + Bytes(dout) + "/с";
       lblTotal.Text = "всего за сеанс:  ↓ принято " + Bytes(cin) + "  ·  ↑ отдано " + Bytes(cout);

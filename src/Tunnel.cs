@@ -28,7 +28,8 @@ namespace SyveLia {
 
     public void Start(string server, string token, int localPort) {
       int g;
-      lock (gate) { LastError = ""; running = true; g = ++gen; OnState?.Invoke("connecting"); }
+      // The counters are per session, so a new start begins them again from zero.
+      lock (gate) { LastError = ""; running = true; g = ++gen; Interlocked.Exchange(ref BytesIn, 0); Interlocked.Exchange(ref BytesOut, 0); OnState?.Invoke("connecting"); }
       new Thread(() => Run(g, Settings.FixServer(server), token, localPort)) { IsBackground = true }.Start();
     }
 

@@ -81,6 +81,21 @@ namespace SyveLia.Tests {
     }
 
     [Fact]
+    public void NewSessionCountsTrafficFromZero() {
+      using (MainForm f = Open()) {
+        Tunnel t = Get<Tunnel>(f, "tun");
+        t.BytesIn = 5000; t.BytesOut = 3000;
+        Call(f, "Sample");
+        t.Start("127.0.0.1:" + Net.FreePort(), "tok", 0); t.Stop();
+        Call(f, "Sample");
+        Spark s = Get<Spark>(f, "spark");
+        Assert.Equal(0, s.In[59]); Assert.Equal(0, s.Out[59]);
+        Assert.Equal("↓ 0 Б/с", Get<Label>(f, "lblDown").Text);
+        Assert.Equal("всего за сеанс:  ↓ принято 0 Б  ·  ↑ отдано 0 Б", Get<Label>(f, "lblTotal").Text);
+      }
+    }
+
+    [Fact]
     public void EyeHidesTheAddressAndCopyTakesIt() {
       using (MainForm f = Open()) {
         Click(Get<Btn>(f, "btnCopy"));
