@@ -14,20 +14,20 @@ namespace SyveLia {
 
         [STAThread]
         static int Main(string[] args) {
-            // Console mode needs at least a host and a port argument; an optional fourth argument
-            // is parsed into mp and stays 0 when absent or not a number.
+            // Console mode needs at least the server and the token; an optional fourth argument
+            // is parsed into localPort and stays 0 (automatic) when absent or not a number.
             if (args.Length >= 3 && args[0] == "--headless") {
                 var log = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
                 var t = new Tunnel();
-                var stopped = new System.Threading.ManualResetEvent(false);
+                var stopped = new ManualResetEvent(false);
                 bool began = false;
                 t.OnLog = (m) => { lock (log) log.WriteLine(m); };
                 // The "off" state only ends the process after some other state has been seen, so
                 // an initial "off" before the tunnel starts does not release the wait.
                 t.OnState = (s) => { if (s == "off") { if (began) stopped.Set(); } else began = true; };
-                int mp = 0;
-                if (args.Length > 3) int.TryParse(args[3], out mp);
-                t.Start(args[1], args[2], mp);
+                int localPort = 0;
+                if (args.Length > 3) int.TryParse(args[3], out localPort);
+                t.Start(args[1], args[2], localPort);
                 stopped.WaitOne();
                 // Reaching this line means the tunnel stopped, so console mode always exits with
                 // 1.
@@ -44,7 +44,7 @@ namespace SyveLia {
                         bw.Write((short)0); bw.Write((short)1); bw.Write((short)1);
                         bw.Write((byte)0); bw.Write((byte)0); bw.Write((byte)0); bw.Write((byte)0);
                         bw.Write((short)1); bw.Write((short)32);
-                        bw.Write((int)ms.Length); bw.Write((int)(6 + 16));
+                        bw.Write((int)ms.Length); bw.Write(6 + 16);
                         bw.Write(ms.ToArray());
                     }
                 }
@@ -55,12 +55,12 @@ namespace SyveLia {
             Application.SetCompatibleTextRenderingDefault(false);
             if (args.Length >= 2 && args[0] == "--screenshot") {
                 string[] names = { "home", "settings", "info" };
-                for (int i = 0; i < 3; i++) {
+                for (int i = 0; i < names.Length; i++) {
                     var f = new MainForm(new Settings());
                     f.StartPosition = FormStartPosition.Manual;
                     // The form is shown far off-screen so it can render for capture without
                     // appearing to the user.
-                    f.Location = new System.Drawing.Point(-3000, -3000);
+                    f.Location = new Point(-3000, -3000);
                     f.ShowInTaskbar = false;
                     f.Show();
                     f.Demo(i);
@@ -75,8 +75,8 @@ namespace SyveLia {
 
             bool first;
             // A second instance signals the running one to show its window and then exits.
-            var mutex = new System.Threading.Mutex(true, "LanriBex.SingleInstance", out first);
-            var signal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "LanriBex.ShowWindow");
+            var mutex = new Mutex(true, "LanriBex.SingleInstance", out first);
+            var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "LanriBex.ShowWindow");
             if (!first) {
                 signal.Set();
                 return 0;
