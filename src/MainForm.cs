@@ -31,7 +31,7 @@ namespace SyveLia {
     NotifyIcon tray;
     System.Windows.Forms.Timer anim;
     string state = "off";
-    public System.Threading.EventWaitHandle ShowSignal;
+    public EventWaitHandle ShowSignal;
     double expMs; int localState = -1; int probing;
     Toggle tgStartup;
     string pubHost = ""; int[] pubPorts = new int[0];
@@ -63,7 +63,7 @@ namespace SyveLia {
       Panel side = new Panel { Bounds = new Rectangle(0, 0, 56, 632), BackColor = T.Side };
       side.MouseDown += Drag; Controls.Add(side);
       string[] glyphs = { "\uE945", "\uE713", "\uE946" };
-      for (int i = 0; i < 3; i++) { int idx = i; navs[i] = new Nav(glyphs[i], 44 + i * 52); navs[i].Click += (a, e) => ShowPage(idx); side.Controls.Add(navs[i]); }
+      for (int i = 0; i < navs.Length; i++) { int idx = i; navs[i] = new Nav(glyphs[i], 44 + i * 52); navs[i].Click += (a, e) => ShowPage(idx); side.Controls.Add(navs[i]); }
       lblStatusDot = L(side, "●", 0, 598, 56, 20, T.UI(8), T.Muted); lblStatusDot.TextAlign = ContentAlignment.MiddleCenter;
 
       Label title = L(this, Brand.ToLower(), 72, 11, 120, 20, T.UI(10, true), T.Text); title.MouseDown += Drag;
@@ -71,11 +71,11 @@ namespace SyveLia {
       Btn bMin = new Btn("", 384, 7, 32, 26); bMin.Kind = 2; bMin.Glyph = "\uE921"; bMin.Small = true; bMin.Click += (a, e) => { WindowState = FormWindowState.Minimized; }; Controls.Add(bMin);
       Btn bClose = new Btn("", 420, 7, 32, 26); bClose.Kind = 2; bClose.Glyph = "\uE8BB"; bClose.Small = true; bClose.Click += (a, e) => Close(); Controls.Add(bClose);
 
-      for (int i = 0; i < 3; i++) { pages[i] = new Panel { Bounds = new Rectangle(56, 40, 404, 592), BackColor = T.Bg }; Controls.Add(pages[i]); }
+      for (int i = 0; i < pages.Length; i++) { pages[i] = new Panel { Bounds = new Rectangle(56, 40, 404, 592), BackColor = T.Bg }; Controls.Add(pages[i]); }
       BuildHome(pages[0]); BuildSettings(pages[1]); BuildInfo(pages[2]);
 
-      tun.OnLog = (m) => Ui(new MethodInvoker(() => AddLog(m)));
-      tun.OnState = (v) => Ui(new MethodInvoker(() => {
+      tun.OnLog = (m) => Ui(() => AddLog(m));
+      tun.OnState = (v) => Ui(() => {
         // The start time and a fresh probe are taken only on the transition into "on", not on
         // repeated "on" reports.
         if (v == "on" && state != "on") { since = DateTime.Now; ProbeLocal(); }
@@ -88,8 +88,8 @@ namespace SyveLia {
         // state is assigned after the checks above, which compare the new value against the
         // previous one.
         state = v; Render();
-      }));
-      tun.OnPorts = (h, p, plan, exp) => Ui(new MethodInvoker(() => {
+      });
+      tun.OnPorts = (h, p, plan, exp) => Ui(() => {
         expMs = exp; pubHost = h; pubPorts = p;
         string[] ps = new string[p.Length]; for (int i = 0; i < p.Length; i++) ps[i] = p[i].ToString();
         // Stored as "host:p1,p2,…" so the constructor can rebuild pubHost and pubPorts on the next
@@ -99,12 +99,12 @@ namespace SyveLia {
         // Expires empty so Render shows a dash.
         st.Expires = exp > 2e14 ? "навсегда" : (exp > 0 ? "до " + new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(exp).ToLocalTime().ToString("dd.MM.yyyy") : "");
         st.Save(); Render();
-      }));
+      });
 
-      // LastIndexOf so a host containing ':' still splits at the last colon; c0 > 0 also rejects
+      // LastIndexOf so a host containing ':' still splits at the last colon; colon > 0 also rejects
       // an empty host. Any bad port number resets both fields rather than keeping a partial list.
-      int c0 = st.LastPublic.LastIndexOf(':');
-      if (c0 > 0) { try { pubHost = st.LastPublic.Substring(0, c0); string[] sp = st.LastPublic.Substring(c0 + 1).Split(','); pubPorts = new int[sp.Length]; for (int i = 0; i < sp.Length; i++) pubPorts[i] = int.Parse(sp[i]); } catch { pubHost = ""; pubPorts = new int[0]; } }
+      int colon = st.LastPublic.LastIndexOf(':');
+      if (colon > 0) { try { pubHost = st.LastPublic.Substring(0, colon); string[] sp = st.LastPublic.Substring(colon + 1).Split(','); pubPorts = new int[sp.Length]; for (int i = 0; i < sp.Length; i++) pubPorts[i] = int.Parse(sp[i]); } catch { pubHost = ""; pubPorts = new int[0]; } }
 
       System.Windows.Forms.Timer tk = new System.Windows.Forms.Timer(); tk.Interval = 1000; tk.Tick += (a, e) => Sample(); tk.Start();
       anim = new System.Windows.Forms.Timer(); anim.Interval = 30; anim.Tick += (a, e) => { power.Phase = (power.Phase + 9) % 360; power.Invalidate(); };
@@ -134,7 +134,7 @@ namespace SyveLia {
         ProbeLocal();
         // A background thread waits on the signal for the whole process lifetime and restores the
         // window each time it is set; IsBackground keeps it from blocking exit.
-        if (ShowSignal != null) new System.Threading.Thread(delegate () { while (true) { ShowSignal.WaitOne(); Ui(new MethodInvoker(() => Restore())); } }) { IsBackground = true }.Start();
+        if (ShowSignal != null) new Thread(delegate () { while (true) { ShowSignal.WaitOne(); Ui(() => Restore()); } }) { IsBackground = true }.Start();
       };
       ShowPage(0); Render();
       AddLog(st.Token == "" ? "Откройте настройки (шестерёнка) и вставьте токен." : "Готово к работе. Нажмите кнопку питания.");
@@ -237,7 +237,6 @@ namespace SyveLia {
       vLocal = Row(main, 118, "локальный порт"); Row(main, 144, "протокол").Text = "TCP";
       Btn buy = new Btn("продлить или сменить тариф в Telegram", 16, 176, 340, 36);
       buy.Click += (a, e) => { try { Process.Start("https://t.me/" + Bot); } catch { } };
-      buy.Visible = true;
       main.Controls.Add(buy);
 
       Card lg = new Card(16, 246, 372, 330); p.Controls.Add(lg);
@@ -256,7 +255,7 @@ namespace SyveLia {
     void Ui(MethodInvoker a) { try { if (IsHandleCreated && !IsDisposed) BeginInvoke(a); } catch { } }
 
     void ShowPage(int n) {
-      for (int i = 0; i < 3; i++) { pages[i].Visible = (i == n); navs[i].Active = (i == n); navs[i].Invalidate(); }
+      for (int i = 0; i < pages.Length; i++) { pages[i].Visible = (i == n); navs[i].Active = (i == n); navs[i].Invalidate(); }
       lblSaved.Text = "";
     }
     void AddLog(string m) {
@@ -363,7 +362,7 @@ namespace SyveLia {
         Interlocked.Exchange(ref probing, 0);
         // Render only when the result changes, so the 3-second probe timer does not redraw the
         // form each time.
-        Ui(new MethodInvoker(() => { if (localState != ok) { localState = ok; Render(); } }));
+        Ui(() => { if (localState != ok) { localState = ok; Render(); } });
       });
     }
 
@@ -381,12 +380,12 @@ namespace SyveLia {
       // nothing is saved.
       if (portRaw == "авто" || portRaw == "auto" || portRaw == "") portRaw = "auto";
       else if (!int.TryParse(portRaw, out n) || n < 1 || n > 65535) { lblSaved.ForeColor = T.Danger; lblSaved.Text = "порт должен быть числом от 1 до 65535"; return; }
-      string prevTok = fToken.Box.Text.Trim();
+      string token = fToken.Box.Text.Trim();
       // A changed token means a different account, so the cached public address, plan and expiry
       // are cleared and not shown for the new token.
-      if (prevTok != st.Token) { st.LastPublic = ""; st.Plan = ""; st.Expires = ""; pubHost = ""; pubPorts = new int[0]; }
+      if (token != st.Token) { st.LastPublic = ""; st.Plan = ""; st.Expires = ""; pubHost = ""; pubPorts = new int[0]; }
       st.LocalPort = portRaw;
-      st.Token = prevTok;
+      st.Token = token;
       st.Server = Settings.FixServer(fServer.Box.Text);
       fServer.Box.Text = st.Server;
       st.Save();
